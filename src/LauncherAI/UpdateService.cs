@@ -207,8 +207,8 @@ public sealed class UpdateService
         var total = response.Content.Headers.ContentLength ?? -1L;
         var canReport = total > 0;
 
-        await using var contentStream = await response.Content.ReadAsStreamAsync(token).ConfigureAwait(false);
-        await using var fileStream = new FileStream(destinationPath, FileMode.Create, FileAccess.Write, FileShare.None, 8192, true);
+        using var contentStream = await response.Content.ReadAsStreamAsync(token).ConfigureAwait(false);
+        using var fileStream = new FileStream(destinationPath, FileMode.Create, FileAccess.Write, FileShare.None, 8192, true);
 
         var buffer = new byte[8192];
         long read = 0;
