@@ -38,7 +38,7 @@ public sealed class MainForm : Form
         ApplyBackground();
 
         _statusLabel.Left = 16;
-        _statusLabel.Top = 8;
+        _statusLabel.Top = ClientSize.Height - 88;
         _statusLabel.Width = 600;
         _statusLabel.ForeColor = Color.White;
         _statusLabel.BackColor = Color.Transparent;
