@@ -142,12 +142,14 @@ public sealed class MainForm : Form
             : "Baixando atualizacoes...";
 
         var progress = new Progress<double>(SetProgress);
+        var updated = false;
 
         try
         {
             await _updateService.ApplyPlanAsync(AppContext.BaseDirectory, _config, plan, progress, _cts.Token);
             _statusLabel.Text = $"Atualizado para {plan.TargetVersion}.";
             _pendingPlan = null;
+            updated = true;
         }
         catch (OperationCanceledException)
         {
@@ -159,7 +161,7 @@ public sealed class MainForm : Form
         }
         finally
         {
-            UpdateButtons(canPlay: true, canUpdate: false);
+            UpdateButtons(canPlay: updated, canUpdate: !updated);
         }
     }
 

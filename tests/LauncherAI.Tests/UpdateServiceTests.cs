@@ -2,6 +2,7 @@ using System.IO.Compression;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text.Json;
+using System.Windows.Forms;
 using Xunit;
 
 namespace LauncherAI.Tests;
@@ -133,6 +134,37 @@ public sealed class UpdateServiceTests : IDisposable
         Assert.Equal("1.0.0", ReadClientFile("version.txt"));
         Assert.False(File.Exists(Path.Combine(_basePath, "x")));
         Assert.False(File.Exists(Path.Combine(_basePath, "client", "data", "realm.txt")));
+    }
+
+    [Fact]
+    public void FailedUpdateLeavesUpdateButtonToRetry()
+    {
+        var full = MakePackage("full.zip", "1.1.0", ("client.exe", "game"));
+        File.WriteAllText(Path.Combine(_serverFolder, "manifest.json"),
+            $"{{ \"latestVersion\": \"1.1.0\", \"fullPackageUrl\": \"{full.Url}\", \"fullPackageSha256\": \"{new string('0', 64)}\" }}");
+        var configPath = Path.Combine(AppContext.BaseDirectory, "launcher.json");
+        var config = new LauncherConfig { ServerBaseUrl = _server.BaseUrl, ClientFolder = Path.Combine(_basePath, "client") };
+        File.WriteAllText(configPath, JsonSerializer.Serialize(config));
+        try
+        {
+            using var form = new MainForm();
+            var status = form.Controls[0];
+            var buttons = form.Controls.OfType<PictureBox>().ToList(); // Update, then Play
+            form.Show();
+            for (var wait = 0; !status.Text.StartsWith("Erro") && wait < 2000; wait++)
+            {
+                Application.DoEvents();
+                Thread.Sleep(10);
+            }
+
+            Assert.Equal("Erro ao atualizar: SHA256 nao confere para o arquivo baixado.", status.Text);
+            Assert.True(buttons[0].Visible && buttons[0].Enabled);
+            Assert.False(buttons[1].Visible);
+        }
+        finally
+        {
+            File.Delete(configPath);
+        }
     }
 
     // Serves 1.1.0 as a full package and as the patches 1.0.0 -> 1.0.1 -> 1.1.0 (listed last first),
