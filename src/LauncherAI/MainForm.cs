@@ -82,7 +82,16 @@ public sealed class MainForm : Form
 
     private async Task InitializeAsync()
     {
-        _config = await _updateService.LoadConfigAsync(AppContext.BaseDirectory);
+        try
+        {
+            _config = await _updateService.LoadConfigAsync(AppContext.BaseDirectory);
+        }
+        catch (Exception ex)
+        {
+            _statusLabel.Text = $"Erro ao ler launcher.json: {ex.Message}";
+            return;
+        }
+
         ApplyLinksFromConfig();
         _statusLabel.Text = "Buscando atualizacoes...";
 
