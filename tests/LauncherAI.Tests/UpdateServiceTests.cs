@@ -140,8 +140,8 @@ public sealed class UpdateServiceTests : IDisposable
     public void FailedUpdateLeavesUpdateButtonToRetry()
     {
         var full = MakePackage("full.zip", "1.1.0", ("client.exe", "game"));
-        File.WriteAllText(Path.Combine(_serverFolder, "manifest.json"),
-            $"{{ \"latestVersion\": \"1.1.0\", \"fullPackageUrl\": \"{full.Url}\", \"fullPackageSha256\": \"{new string('0', 64)}\" }}");
+        var manifest = new Manifest { LatestVersion = "1.1.0", FullPackageUrl = full.Url, FullPackageSha256 = new string('0', 64) };
+        File.WriteAllText(Path.Combine(_serverFolder, "manifest.json"), JsonSerializer.Serialize(manifest));
         var configPath = Path.Combine(AppContext.BaseDirectory, "launcher.json");
         var config = new LauncherConfig { ServerBaseUrl = _server.BaseUrl, ClientFolder = Path.Combine(_basePath, "client") };
         File.WriteAllText(configPath, JsonSerializer.Serialize(config));
