@@ -1,10 +1,9 @@
 using System.Diagnostics;
 using System.IO;
 using System.Drawing;
+using System.Drawing.Imaging;
 using System.Runtime.Versioning;
 using System.Windows.Forms;
- using ImgImageAttributes = System.Drawing.Imaging.ImageAttributes;
- using ImgColorMatrix = System.Drawing.Imaging.ColorMatrix;
 
 namespace LauncherAI;
 
@@ -317,7 +316,7 @@ public sealed class MainForm : Form
         var result = new Bitmap(source.Width, source.Height);
         using var graphics = Graphics.FromImage(result);
 
-        var matrix = new ImgColorMatrix(new[]
+        var matrix = new ColorMatrix(new[]
         {
             new[] { 0.3f, 0.3f, 0.3f, 0f, 0f },
             new[] { 0.59f, 0.59f, 0.59f, 0f, 0f },
@@ -326,7 +325,7 @@ public sealed class MainForm : Form
             new[] { 0f, 0f, 0f, 0f, 1f }
         });
 
-        using var attributes = new ImgImageAttributes();
+        using var attributes = new ImageAttributes();
         attributes.SetColorMatrix(matrix);
         graphics.DrawImage(
             source,
